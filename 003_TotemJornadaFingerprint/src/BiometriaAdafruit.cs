@@ -794,7 +794,7 @@ namespace TotemJornada.Fingerprint
                 portaSerial.BaudRate = (9600 * tentativas);
                 try
                 {
-                    confirmacao = DefineParametros(TipoDeParametro.BaudRate, (byte)(ConfiguracaoPadrao.BAUD_RATE / 9600));
+                    confirmacao = DefineParametros(TipoDeParametro.BaudRate, (byte)((uint)ConfiguracaoPadrao.BAUD_RATE / 9600));
                 }
                 catch (TimeoutException)
                 {

@@ -6,7 +6,9 @@ using System.Linq;
 using System.Windows;
 using NuGet;
 using TotemJornada.Core;
+using TotemJornada.Core.Repositories;
 using TotemJornada.Desktop.Properties;
+using Settings = TotemJornada.Desktop.Properties.Settings;
 
 namespace TotemJornada.Desktop.Views;
 
@@ -34,11 +36,21 @@ public partial class ConfiguracaoWindow
     private ServicoGerenciamentoSerial ServicoGerenciamentoSerial { get; }
 
     /// <summary>
+    /// The start's repository of the four credentials, set by whoever opens the window.
+    /// </summary>
+    public ConfiguracoesRepository ConfiguracoesRepository { get; set; }
+
+    /// <summary>
     /// The port scan runs on a background worker so the window draws first and stays responsive
     /// while ports are enumerated.
     /// </summary>
     private void Configuracoes_OnContentRendered(object pSender, EventArgs pE)
     {
+        UsuarioTextBox.Text = ConfiguracoesRepository[nameof(Configuracoes.Usuario)];
+        SenhaTextBox.Text = ConfiguracoesRepository[nameof(Configuracoes.Senha)];
+        UsuarioIntegracaoTextBox.Text = ConfiguracoesRepository[nameof(Configuracoes.UsuarioIntegracao)];
+        SenhaIntegracaoTextBox.Text = ConfiguracoesRepository[nameof(Configuracoes.SenhaIntegracao)];
+
         var aTarefaExecutada = new BackgroundWorker { WorkerReportsProgress = true };
         aTarefaExecutada.DoWork += PortasWorker_DoWork;
         aTarefaExecutada.RunWorkerCompleted += PortasWorker_RunWorkerCompleted;
@@ -73,6 +85,13 @@ public partial class ConfiguracaoWindow
 
         Settings.Default.BiometriaPorta = Porta.Porta;
         Settings.Default.Save();
+
+        ConfiguracoesRepository[nameof(Configuracoes.Usuario)] = UsuarioTextBox.Text;
+        ConfiguracoesRepository[nameof(Configuracoes.Senha)] = SenhaTextBox.Text;
+        ConfiguracoesRepository[nameof(Configuracoes.UsuarioIntegracao)] = UsuarioIntegracaoTextBox.Text;
+        ConfiguracoesRepository[nameof(Configuracoes.SenhaIntegracao)] = SenhaIntegracaoTextBox.Text;
+        ConfiguracoesRepository[nameof(Configuracoes.BiometriaPorta)] = Porta.Porta;
+        ConfiguracoesRepository.SaveChanges();
 
         SalvarConfiguracoesEvent?.Invoke();
     }
