@@ -116,8 +116,9 @@ public class ServicoLeitorBiometria
     private void Sincronizar(ConfiguracaoBiometria pConfiguracao)
     {
         var aNumeroSerial = ServicoBiometria.ObterNumeroSerial();
+        var aNotepad = aNumeroSerial.To32Bytes();
         Biometria.LeNotepad32(0);
-        var aPerifericoNovo = !Biometria.getNotepad32().SequenceEqual(aNumeroSerial.To32Bytes());
+        var aPerifericoNovo = !Biometria.getNotepad32().SequenceEqual(aNotepad);
         var aRequest = new SincronizarRequest(pConfiguracao.contagemDeTemplates, aPerifericoNovo, aNumeroSerial.ToString());
         if (!ServicoBiometria.Sincronizar(aRequest, Credenciais[nameof(Configuracoes.Usuario)], Credenciais[nameof(Configuracoes.Senha)], out _))
             return;
@@ -132,7 +133,7 @@ public class ServicoLeitorBiometria
             ServicoBiometria.DefinePagina(aPessoa, aPagina++);
         }
         ServicoBiometria.Salvar();
-        Biometria.EscreveNoNotepad32(0, aNumeroSerial.To32Bytes());
+        Biometria.EscreveNoNotepad32(0, aNotepad);
     }
 
     private void Identificar(long pTimeoutMs, CancellationToken pToken)
