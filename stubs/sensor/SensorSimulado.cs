@@ -180,7 +180,7 @@ public sealed unsafe class SensorSimulado : IDisposable
             aCodigo = 0x01; // a command shorter than its parameters
         }
         // The driver reads fixed indexes of each reply, so a failure is as long as a success.
-        var aResposta = new byte[pDados.FirstOrDefault() switch { 0x0F => 17, 0x19 => 33, 0x04 or 0x1B or 0x32 or 0x34 => 5, 0x03 or 0x1D => 3, _ => 1 }];
+        var aResposta = new byte[pDados.FirstOrDefault() switch { 0x0F => 17, 0x19 => 33, 0x04 or 0x34 => 5, 0x1D => 3, _ => 1 }];
         aResposta[0] = (byte)aCodigo;
         aResultado.Take(aCodigo == 0 ? aResposta.Length - 1 : 0).ToArray().CopyTo(aResposta, 1);
         Enviar(ACK, aResposta);
