@@ -205,7 +205,7 @@ namespace TotemJornada.Fingerprint
             catch { throw; }
         }
         /// <summary>
-        /// Fills pacote and pacotePuro from one incoming frame. flag only turns false just before a
+        /// Fills pacote and pacotePuro from the next good frame. flag only turns false just before a
         /// return, so while looping the condition always holds. The loop ends only by a return or
         /// by ReadByte throwing once portaSerial.ReadTimeout passes.
         /// </summary>
@@ -244,13 +244,11 @@ namespace TotemJornada.Fingerprint
                     case 1:
                         pacote.cabecalho |= dadoLido;
                         pacotePuro[indice] = dadoLido;
-                        // A wrong second header byte ends the read with cabecalho left different
-                        // from 0xEF01. The LePacote* callers report that as PacoteCorrompido.
+                        // A wrong second header byte drops the pair, and the read looks for the
+                        // next header through the same wrap as in case 0.
                         if (pacote.cabecalho != (ushort)ConfiguracaoPadrao.CODIGO_CABECALHO)
                         {
-                            flag = false;
-                            indice = 0;
-                            return;
+                            indice = ushort.MaxValue;
                         }
                         break;
                     case 2:
@@ -258,11 +256,11 @@ namespace TotemJornada.Fingerprint
                         pacotePuro[indice] = dadoLido;
                         break;
                     case 3:
-                        pacote.endereco = (uint)(dadoLido << 16);
+                        pacote.endereco |= (uint)(dadoLido << 16);
                         pacotePuro[indice] = dadoLido;
                         break;
                     case 4:
-                        pacote.endereco = (uint)(dadoLido << 8);
+                        pacote.endereco |= (uint)(dadoLido << 8);
                         pacotePuro[indice] = dadoLido;
                         break;
                     case 5:
@@ -312,8 +310,8 @@ namespace TotemJornada.Fingerprint
                             pacotePuro[indice] = dadoLido;
                             indice = 0;
                             // Only data, Ack and end-of-data frames with a matching checksum set
-                            // flag. Every path still returns here with pacote filled, and
-                            // checkSumRx is cleared for the next frame.
+                            // flag and return. Any other frame is dropped: checkSumRx is cleared
+                            // and the read goes on with the next header.
                             if (pacote.tipo == (byte)TipoDePacote.Dados || pacote.tipo == (byte)TipoDePacote.Ack || pacote.tipo == (byte)TipoDePacote.Terminador)
                             {
                                 if (pacote.checkSum == checkSumRx)
@@ -323,7 +321,7 @@ namespace TotemJornada.Fingerprint
                                 }
                             }
                             checkSumRx = 0;
-                            return;
+                            indice = ushort.MaxValue;
                         }
                         break;
                 }
@@ -809,6 +807,8 @@ namespace TotemJornada.Fingerprint
             {
                 configuracao.baudRate = (uint)ConfiguracaoPadrao.BAUD_RATE;
                 confirmacao = LeParametros();
+                // Kept, since setting the packet size below replaces pacote.dado with its own reply.
+                byte[] parametros = pacote.dado;
 
                 // The parameter reply carries the confirmation code in dado[0] and big-endian
                 // words after it. Bytes 5–6 are the library size, 7–8 the security level and 13–14
@@ -831,8 +831,8 @@ namespace TotemJornada.Fingerprint
                 }
                 configuracao.tamanhoDoPacote = (byte)ConfiguracaoPadrao.TAMANHO_DO_PACOTE;
 
-                temp = (ushort)(pacote.dado[7] << 8);
-                temp |= pacote.dado[8];
+                temp = (ushort)(parametros[7] << 8);
+                temp |= parametros[8];
                 if (temp != (byte)ConfiguracaoPadrao.NIVEL_DE_SEGURANCA)
                 {
                     DefineParametros(TipoDeParametro.NivelDeSeguraca, (byte)(ConfiguracaoPadrao.NIVEL_DE_SEGURANCA));
@@ -988,7 +988,7 @@ namespace TotemJornada.Fingerprint
         }
         /// <summary>
         /// Uploads the template to buffer 1 with up to three attempts, then stores buffer 1 at
-        /// paginaMemoria. The store runs whatever the upload result was.
+        /// paginaMemoria. The store runs only after an upload that read back equal.
         /// </summary>
         public byte AdicionaDigital(ushort paginaMemoria, byte[] template)
         {
@@ -1001,7 +1001,10 @@ namespace TotemJornada.Fingerprint
             }
             while (resultado != CodigoDeConfirmacao.Ok && retentativas < 3);
 
-            resultado = ArmazenaNaMemoria(0x01, paginaMemoria);
+            if (resultado == CodigoDeConfirmacao.Ok)
+            {
+                resultado = ArmazenaNaMemoria(0x01, paginaMemoria);
+            }
 
             return (byte)resultado;
         }

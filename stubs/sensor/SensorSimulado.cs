@@ -88,6 +88,20 @@ public sealed unsafe class SensorSimulado : IDisposable
     public bool Desligado { get; set; }
 
     /// <summary>
+    /// Replies leave with a wrong checksum, as over a noisy line.
+    /// </summary>
+    public bool RespostasCorrompidas { get; set; }
+
+    /// <summary>
+    /// The packet-size code the sensor reports and takes (0 to 3: 32, 64, 128 or 256 bytes).
+    /// </summary>
+    public byte CodigoTamanhoDoPacote
+    {
+        get => Parametros[6];
+        set => Parametros[6] = value;
+    }
+
+    /// <summary>
     /// Closes the master, so a driver holding the port loses the sensor, and removes the link if it
     /// still points at this stand-in.
     /// </summary>
@@ -296,7 +310,7 @@ public sealed unsafe class SensorSimulado : IDisposable
     private void Enviar(byte pTipo, byte[] pDados)
     {
         var aTamanho = pDados.Length + 2;
-        var aSoma = Somar(pTipo, aTamanho, pDados);
+        var aSoma = Somar(pTipo, aTamanho, pDados) + (RespostasCorrompidas ? 1 : 0);
         var aQuadro = new byte[] { 0xEF, 0x01, 0xFF, 0xFF, 0xFF, 0xFF, pTipo, (byte)(aTamanho >> 8), (byte)aTamanho }
             .Concat(pDados).Concat(new[] { (byte)(aSoma >> 8), (byte)aSoma }).ToArray();
         fixed (byte* aPonteiro = aQuadro)

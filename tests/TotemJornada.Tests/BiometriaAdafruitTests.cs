@@ -50,6 +50,10 @@ public sealed class BiometriaAdafruitTests : IDisposable
         Biometria.AdicionaDigital(6, Dedo(2));
 
         Assert.Equal(2, Biometria.ConfiguraModulo().contagemDeTemplates);
+
+        Sensor.CodigoTamanhoDoPacote = 1;
+        Assert.Equal(115200u, Biometria.ConfiguraModulo().baudRate);
+        Assert.Equal(2, Sensor.CodigoTamanhoDoPacote);
     }
 
     [Fact]
@@ -60,6 +64,10 @@ public sealed class BiometriaAdafruitTests : IDisposable
 
         Assert.Equal(0, Biometria.BuscaPagina(Dedo(1)));
         Assert.Equal(42, Biometria.getPaginaMemoria());
+
+        // 513 bytes never read back equal to the sensor's 512.
+        Assert.Equal((byte)Codigo.TemplatesIncompativeis, Biometria.AdicionaDigital(44, Dedo(3).Append((byte)0).ToArray()));
+        Assert.Equal((byte)Codigo.ErroNaLeituraDoTemplate, Biometria.BuscaDigital(44));
     }
 
     [Fact]
@@ -100,6 +108,9 @@ public sealed class BiometriaAdafruitTests : IDisposable
 
         Assert.Equal(0, Biometria.LeNotepad32(3));
         Assert.Equal(aDados, Biometria.getNotepad32());
+
+        Sensor.RespostasCorrompidas = true;
+        Assert.Throws<TimeoutException>(() => Biometria.LeNotepad32(3));
     }
 
     [Theory]
