@@ -3,6 +3,7 @@ using Serilog.Core;
 using Serilog.Events;
 using System;
 using System.Diagnostics;
+using System.Linq;
 
 namespace TotemJornada.Core
 {
@@ -12,12 +13,13 @@ namespace TotemJornada.Core
 
         public void Enrich(LogEvent logEvent, ILogEventPropertyFactory propertyFactory)
         {
-            // Frame 13 is a fixed depth into the logging call chain; any change in how Serilog is
-            // invoked shifts which method name lands here.
-            var methodName = new StackTrace()
-                .GetFrame(13)
-                .GetMethod()
-                .Name;
+            // The first frame past this one that is outside Serilog and Microsoft.Extensions.Logging
+            // is the method that logged, however deep the logging call chain is.
+            var methodName = new StackTrace(1).GetFrames()
+                .Select(pFrame => pFrame.GetMethod())
+                .FirstOrDefault(pMetodo => pMetodo?.DeclaringType?.Namespace is string xNamespace &&
+                                           !xNamespace.StartsWith("Serilog") && !xNamespace.StartsWith("Microsoft.Extensions.Logging"))
+                ?.Name;
 
             // AddPropertyIfAbsent keeps an ActionName already set on the event, so an explicit
             // value wins over the stack-derived one.

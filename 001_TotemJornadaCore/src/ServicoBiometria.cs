@@ -60,8 +60,9 @@ namespace TotemJornada.Core
         }
 
         /// <summary>
-        /// Returns true when local data was replaced. On failure the exception stays logged and the
-        /// result only reports whether the reader count differs from the local count.
+        /// Returns true when local data was replaced. On failure the exception is logged and handed
+        /// back in pException, and the result only reports whether the reader count differs from
+        /// the local count.
         /// </summary>
         public bool Sincronizar(SincronizarRequest pSincronizarRequest, string pUsuario, string pSenha, out Exception pException)
         {
@@ -71,9 +72,9 @@ namespace TotemJornada.Core
                 var mList = Baixar(ObterToken(pUsuario, pSenha), pSincronizarRequest.NumeroSerial);
                 // Entries without a page id force a full reload even when counts match.
                 var mEhDiferente = mList.EhDiferente(pSincronizarRequest) || Repositorio.Any(p => !p.IdPagina.HasValue);
-                if (!mEhDiferente && (Repositorio.Count == mList.Count))
+                if (!mEhDiferente)
                 {
-                    // Content comparison runs only when counts already agree.
+                    // A local store of another size, such as one whose file was lost, also differs.
                     mEhDiferente = Repositorio.PossuiDiferencas(mList);
                 }
                 if (!mEhDiferente) return false;
@@ -87,7 +88,8 @@ namespace TotemJornada.Core
             }
             catch (Exception e)
             {
-                Logger.LogError(e.Message, e);
+                Logger.LogError(e, e.Message);
+                pException = e;
                 var mQuantidadePersistidaNoPeriferico = pSincronizarRequest?.QuantidadePersistidaNoPeriferico;
                 var mCountRepositorio = Repositorio?.Count;
                 // Null-safe so an exception thrown before the request or repository is usable
@@ -152,7 +154,7 @@ namespace TotemJornada.Core
             catch (Exception e)
             {
                 Logger.LogDebug($"Erro download da foto índice {mIndice}");
-                Logger.LogError(e.Message, e);
+                Logger.LogError(e, e.Message);
             }
         }
 
@@ -204,7 +206,7 @@ namespace TotemJornada.Core
             }
             catch (Exception e)
             {
-                Logger.LogError(e.Message, e);
+                Logger.LogError(e, e.Message);
                 throw;
             }
         }

@@ -77,7 +77,7 @@ namespace TotemJornada.Core
         {
             try
             {
-                var ping = new Ping();
+                using var ping = new Ping();
                 // Pings the host of the update service URI, so that service's reachability stands
                 // for internet availability.
                 var reply = ping.Send(new Uri(AppSettings.ServicoAtualizacaoUri).Host, 
@@ -87,7 +87,7 @@ namespace TotemJornada.Core
             }
             catch (Exception xException)
             {
-                Logger.LogError(xException.Message, xException);
+                Logger.LogError(xException, xException.Message);
                 return false;
             }
         }

@@ -8,8 +8,8 @@ namespace TotemJornada.Core
     {
         public IEnumerable<Serial> ObterTodasSeriais()
         {
-            var xPnPEntity = new ManagementClass("Win32_PnPEntity");
-            var xManagementObjectCollection = xPnPEntity.GetInstances();
+            using var xPnPEntity = new ManagementClass("Win32_PnPEntity");
+            using var xManagementObjectCollection = xPnPEntity.GetInstances();
             foreach (ManagementBaseObject xManagementBaseObject in xManagementObjectCollection)
             {
                 // Keeps every device whose name contains "COM" anywhere, not only serial ports.

@@ -88,7 +88,7 @@ namespace TotemJornada.Core
                 }
                 catch (Exception e)
                 {
-                    Logger.LogError($"[{pBiometria.Dedo}]{e.Message}", e);
+                    Logger.LogError(e, $"[{pBiometria.Dedo}]{e.Message}");
                     mTentativa--;
                     if (mTentativa <= 0)
                     {

@@ -37,6 +37,11 @@ public class ServidorTests
         aServico.Sincronizar(new SincronizarRequest(0, true, aSerial), Ambiente.Usuario, "errada", out _);
         Assert.Equal(aAntes, File.ReadAllBytes("TotemJornadaBiometria.bin"));
         Assert.Equal(2, aServico.Listar().Count);
+
+        File.Delete("TotemJornadaBiometria.bin");
+        var aSemArquivo = Ambiente.NovoServicoBiometria(aAmbiente.AppSettings);
+        Assert.True(aSemArquivo.Sincronizar(new SincronizarRequest(2, false, aSerial), Ambiente.Usuario, Ambiente.Senha, out _));
+        Assert.Equal(2, aSemArquivo.Listar().Count);
     }
 
     [Fact]

@@ -30,7 +30,7 @@ namespace TotemJornada.Core.Models
 
             var xGroup = Regex.Match(pRelease).Groups;
 
-            if (xGroup.Count <= 0)
+            if (!xGroup[1].Success)
                 throw new Exception("Não conseguiu descobrir o número da versão");
 
             // Removes the "-full" suffix, so "1.2.3-full" becomes "1.2.3".

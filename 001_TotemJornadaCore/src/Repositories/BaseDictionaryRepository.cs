@@ -38,13 +38,13 @@ namespace TotemJornada.Core.Repositories
                 if (!File.Exists(Arquivo))
                 {
                     // When the file is missing, it is copied from the last sibling "app" folder
-                    // whose name lacks the current version text.
+                    // whose name lacks the current version text and that holds the file.
                     var xVersaoAtual = Process.GetCurrentProcess().MainModule?.FileVersionInfo.Comments;
                     if (xVersaoAtual != null)
                     {
                         var xUltimaVersaoAnteriorComArquivo = Directory.GetDirectories("..\\")
                             .Where(p => !p.Contains(xVersaoAtual))
-                            .LastOrDefault(p => p.Contains("app"));
+                            .LastOrDefault(p => p.Contains("app") && File.Exists(Path.Combine(p, Arquivo)));
                         if (xUltimaVersaoAnteriorComArquivo != null)
                         {
                             File.Copy(Path.Combine(xUltimaVersaoAnteriorComArquivo, Arquivo), Arquivo);
@@ -65,7 +65,7 @@ namespace TotemJornada.Core.Repositories
             catch (Exception xException)
             {
                 // Any load error yields an empty repository instead of an exception.
-                Logger.LogError(xException.Message, xException);
+                Logger.LogError(xException, xException.Message);
                 return new List<KeyValuePair<string, string>>();
             }
         }

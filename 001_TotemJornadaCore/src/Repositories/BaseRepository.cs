@@ -38,7 +38,7 @@ namespace TotemJornada.Core.Repositories
             {
                 // When the file is missing, it is copied from a sibling folder whose name contains
                 // "app" but not the current version's Comments text, taking the last such folder
-                // listed.
+                // listed that holds the file.
                 if (!File.Exists(Arquivo))
                 {
                     var xVersaoAtual = Process.GetCurrentProcess().MainModule?.FileVersionInfo.Comments;
@@ -46,7 +46,7 @@ namespace TotemJornada.Core.Repositories
                     {
                         var xPastaRestore = Directory.GetDirectories(@"..\")
                                             .Where(p => !p.Contains(xVersaoAtual))
-                                            .LastOrDefault(p => p.Contains("app"));
+                                            .LastOrDefault(p => p.Contains("app") && File.Exists(Path.Combine(p, Arquivo)));
 
                         if (xPastaRestore != null)
                         {
@@ -66,7 +66,7 @@ namespace TotemJornada.Core.Repositories
             }
             catch (Exception xE)
             {
-                Logger.LogError(xE.Message, xE);
+                Logger.LogError(xE, xE.Message);
                 return Enumerable.Empty<T>().ToList();
             }
         }

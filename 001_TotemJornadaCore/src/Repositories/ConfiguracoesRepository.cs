@@ -15,7 +15,7 @@ namespace TotemJornada.Core.Repositories
         public ConfiguracoesRepository(ILogger<ConfiguracoesRepository> pLogger)
         {
             Logger = pLogger;
-            var xRegistryKey = Registry.CurrentUser.OpenSubKey("SOFTWARE\\TotemJornada", RegistryKeyPermissionCheck.ReadWriteSubTree) ?? Registry.CurrentUser.CreateSubKey("SOFTWARE\\TotemJornada");
+            using var xRegistryKey = Registry.CurrentUser.OpenSubKey("SOFTWARE\\TotemJornada", RegistryKeyPermissionCheck.ReadWriteSubTree) ?? Registry.CurrentUser.CreateSubKey("SOFTWARE\\TotemJornada");
             foreach (var xProperty in typeof(Configuracoes).GetProperties())
             {
                 // A missing registry value is stored as null.
@@ -30,7 +30,7 @@ namespace TotemJornada.Core.Repositories
         {
             try
             {
-                var xRegistryKey = Registry.CurrentUser.OpenSubKey("SOFTWARE\\TotemJornada", RegistryKeyPermissionCheck.ReadWriteSubTree) ??
+                using var xRegistryKey = Registry.CurrentUser.OpenSubKey("SOFTWARE\\TotemJornada", RegistryKeyPermissionCheck.ReadWriteSubTree) ??
                                    Registry.CurrentUser.CreateSubKey("SOFTWARE\\TotemJornada");
                 foreach (var xProperty in typeof(Configuracoes).GetProperties())
                 {
