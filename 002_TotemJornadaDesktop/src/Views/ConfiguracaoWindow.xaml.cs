@@ -83,14 +83,14 @@ public partial class ConfiguracaoWindow
         // Disabled before saving so a second click cannot fire the event twice.
         SalvarButton.IsEnabled = false;
 
-        Settings.Default.BiometriaPorta = Porta.Porta;
+        Settings.Default.BiometriaPorta = Porta?.Porta;
         Settings.Default.Save();
 
         ConfiguracoesRepository[nameof(Configuracoes.Usuario)] = UsuarioTextBox.Text;
         ConfiguracoesRepository[nameof(Configuracoes.Senha)] = SenhaTextBox.Text;
         ConfiguracoesRepository[nameof(Configuracoes.UsuarioIntegracao)] = UsuarioIntegracaoTextBox.Text;
         ConfiguracoesRepository[nameof(Configuracoes.SenhaIntegracao)] = SenhaIntegracaoTextBox.Text;
-        ConfiguracoesRepository[nameof(Configuracoes.BiometriaPorta)] = Porta.Porta;
+        ConfiguracoesRepository[nameof(Configuracoes.BiometriaPorta)] = Porta?.Porta;
         ConfiguracoesRepository.SaveChanges();
 
         SalvarConfiguracoesEvent?.Invoke();
