@@ -11,7 +11,7 @@ namespace TotemJornada.Core
         public delegate void EventoDisponibilidadeInternet(bool pConectado);
         
         private readonly AppSettings AppSettings;
-        private readonly ILogger<ServicoIntegracao> Logger;
+        private readonly ILogger<ServicoDisponibilidadeInternet> Logger;
         /// <summary>
         /// Owned internally; the token passed to StartAsync is not used, so only Stop ends the
         /// loop.
@@ -24,7 +24,7 @@ namespace TotemJornada.Core
         /// </summary>
         public bool? Conectado = null;
         
-        public ServicoDisponibilidadeInternet(AppSettings pAppSettings, ILogger<ServicoIntegracao> pLogger)
+        public ServicoDisponibilidadeInternet(AppSettings pAppSettings, ILogger<ServicoDisponibilidadeInternet> pLogger)
         {
             this.Logger = pLogger;
             this.AppSettings = pAppSettings;

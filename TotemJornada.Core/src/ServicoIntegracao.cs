@@ -24,7 +24,7 @@ namespace TotemJornada.Core
         {
             public bool Success { get; set; }
             public string Data { get; set; }
-            public IEnumerable<System.Collections.Generic.KeyValuePair<string, string>> Errors { get; set; }
+            public IEnumerable<KeyValuePair<string, string>> Errors { get; set; }
 
             public string Mensagem
             {

@@ -32,7 +32,7 @@ public partial class App
             new NumeroSerialRepository(aLoggerFactory.CreateLogger<NumeroSerialRepository>()));
         var aServicoIntegracao = new ServicoIntegracao(aAppSettings, aLoggerFactory.CreateLogger<ServicoIntegracao>());
         var aServicoAtualizacao = new ServicoAtualizacao(aLoggerFactory.CreateLogger<ServicoAtualizacao>(), aAppSettings, aConfiguracoesRepository);
-        ServicoDisponibilidadeInternet = new ServicoDisponibilidadeInternet(aAppSettings, aLoggerFactory.CreateLogger<ServicoIntegracao>());
+        ServicoDisponibilidadeInternet = new ServicoDisponibilidadeInternet(aAppSettings, aLoggerFactory.CreateLogger<ServicoDisponibilidadeInternet>());
         ServicoLeitorBiometria = new ServicoLeitorBiometria(aAppSettings, aLoggerFactory.CreateLogger<ServicoLeitorBiometria>(),
             aServicoBiometria, aServicoIntegracao, aConfiguracoesRepository, () => Settings.Default.BiometriaPorta);
 

@@ -110,7 +110,7 @@ public class ServicoDisponibilidadeInternetTests
     public void OnChanged_DizSeOHostDoServicoDeAtualizacaoResponde(string pUri, bool pConectado)
     {
         var aAppSettings = new AppSettings { ServicoAtualizacaoUri = pUri, SegundosEntreVerificacaoInternet = 60, SegundosTimoutVerificacaoInternet = 2 };
-        var aServico = new ServicoDisponibilidadeInternet(aAppSettings, NullLogger<ServicoIntegracao>.Instance);
+        var aServico = new ServicoDisponibilidadeInternet(aAppSettings, NullLogger<ServicoDisponibilidadeInternet>.Instance);
         var aMudancas = new List<bool>();
         using var aAvisado = new ManualResetEventSlim();
         aServico.OnChanged += pConectado =>

@@ -76,7 +76,7 @@ namespace TotemJornada.Core.Repositories
             IFormatter xFormatter = new BinaryFormatter();
             // Create truncates the file, so a failed serialization leaves it empty or partial.
             FileStream xStream = new FileStream(Arquivo, FileMode.Create);
-            using (StreamWriter xStreamReader = new StreamWriter(xStream))
+            using (StreamWriter xStreamWriter = new StreamWriter(xStream))
             {
                 xFormatter.Serialize(xStream, this.ToList());
             }
