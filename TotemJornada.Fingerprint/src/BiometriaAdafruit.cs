@@ -93,7 +93,7 @@ namespace TotemJornada.Fingerprint
             public ushort checkSum;
         };
 
-        System.IO.Ports.SerialPort portaSerial;
+        SerialPort portaSerial;
         ConfiguracaoBiometria configuracao;
         PacoteAdafruitFingerprint pacote;
 
@@ -117,8 +117,8 @@ namespace TotemJornada.Fingerprint
 
         public BiometriaAdafruit(String portName, int BiometriaMilissegundosLeitura)
         {
-            portaSerial = new System.IO.Ports.SerialPort(portName);
-            portaSerial.BaudRate = 115200;
+            portaSerial = new SerialPort(portName);
+            portaSerial.BaudRate = (int)ConfiguracaoPadrao.BAUD_RATE;
             confianca = 0;
             pagina = 0;
             configuracao.contagemDeTemplates = 0;
@@ -212,10 +212,10 @@ namespace TotemJornada.Fingerprint
         void LeDaSerial()
         {
             bool flag = true;
-            long t1 = DateTime.Now.Ticks / 10000;
+            long t1 = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
             ushort indice = 0;
             checkSumRx = 0;
-            while (flag || ((DateTime.Now.Ticks / 10000) - t1) < (long)ConfiguracaoPadrao.TIMEOUT_MIL)
+            while (flag || ((DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond) - t1) < (long)ConfiguracaoPadrao.TIMEOUT_MIL)
             {
                 byte dadoLido;
 
@@ -413,7 +413,7 @@ namespace TotemJornada.Fingerprint
             pacote.dado = new byte[3];
             pacote.dado[0] = (byte)PID.ENVIAR_PARAMETROS;
             pacote.dado[1] = (byte)parametro;
-            pacote.dado[2] = (byte)valor;
+            pacote.dado[2] = valor;
             PreparaPacote(TipoDePacote.Comando, 3);
             EscreveNaSerial();
             LeDaSerial();
@@ -469,7 +469,7 @@ namespace TotemJornada.Fingerprint
             LeDaSerial();
             // The reply holds the match score in dado[1..2], big-endian.
             confianca = 0xffff;
-            confianca = (ushort)(pacote.dado[1]);
+            confianca = pacote.dado[1];
             confianca = (ushort)(confianca << 8);
             confianca |= pacote.dado[2];
             return (CodigoDeConfirmacao)pacote.dado[0];
@@ -493,11 +493,11 @@ namespace TotemJornada.Fingerprint
             LeDaSerial();
             pagina = 0xffff;
             confianca = 0xffff;
-            pagina = (ushort)(pacote.dado[1]);
+            pagina = pacote.dado[1];
             pagina = (ushort)(pagina << 8);
             pagina |= pacote.dado[2];
 
-            confianca = (ushort)(pacote.dado[3]);
+            confianca = pacote.dado[3];
             confianca = (ushort)(confianca << 8);
             confianca |= pacote.dado[4];
             return (CodigoDeConfirmacao)pacote.dado[0];
@@ -598,7 +598,7 @@ namespace TotemJornada.Fingerprint
             EscreveNaSerial();
             LeDaSerial();
             // Template count arrives big-endian in dado[1..2].
-            configuracao.contagemDeTemplates = (ushort)(pacote.dado[1]);
+            configuracao.contagemDeTemplates = pacote.dado[1];
             configuracao.contagemDeTemplates = (ushort)(configuracao.contagemDeTemplates << 8);
             configuracao.contagemDeTemplates |= (pacote.dado[2]);
             return (CodigoDeConfirmacao)pacote.dado[0];
@@ -637,10 +637,10 @@ namespace TotemJornada.Fingerprint
             LeDaSerial();
             pagina = 0xffff;
             confianca = 0xffff;
-            pagina = (ushort)(pacote.dado[1]);
+            pagina = pacote.dado[1];
             pagina = (ushort)(pagina << 8);
             pagina |= (pacote.dado[2]);
-            confianca = (ushort)(pacote.dado[3]);
+            confianca = pacote.dado[3];
             confianca = (ushort)(confianca << 8);
             confianca |= (pacote.dado[4]);
             return (CodigoDeConfirmacao)pacote.dado[0];
@@ -659,10 +659,10 @@ namespace TotemJornada.Fingerprint
             LeDaSerial();
             pagina = 0xffff;
             confianca = 0xffff;
-            pagina = (ushort)(pacote.dado[1]);
+            pagina = pacote.dado[1];
             pagina = (ushort)(pagina << 8);
             pagina |= (pacote.dado[2]);
-            confianca = (ushort)(pacote.dado[3]);
+            confianca = pacote.dado[3];
             confianca = (ushort)(confianca << 8);
             confianca |= (pacote.dado[4]);
             return (CodigoDeConfirmacao)pacote.dado[0];
@@ -773,7 +773,7 @@ namespace TotemJornada.Fingerprint
             }
             catch { throw; }
 
-            portaSerial.BaudRate = 115200;
+            portaSerial.BaudRate = (int)ConfiguracaoPadrao.BAUD_RATE;
 
             try
             {
@@ -802,7 +802,7 @@ namespace TotemJornada.Fingerprint
             }
             // The sensor was told to use 115200, so the host returns to it whatever the scan
             // found.
-            portaSerial.BaudRate = 115200;
+            portaSerial.BaudRate = (int)ConfiguracaoPadrao.BAUD_RATE;
             if (confirmacao == CodigoDeConfirmacao.Ok)
             {
                 configuracao.baudRate = (uint)ConfiguracaoPadrao.BAUD_RATE;
@@ -816,7 +816,7 @@ namespace TotemJornada.Fingerprint
                 ushort temp;
                 temp = (ushort)(pacote.dado[5] << 8);
                 temp |= pacote.dado[6];
-                configuracao.tamanhoDaBiblioteca = (ushort)(temp);
+                configuracao.tamanhoDaBiblioteca = temp;
 
                 temp = (ushort)(pacote.dado[13] << 8);
                 temp |= pacote.dado[14];
@@ -860,9 +860,9 @@ namespace TotemJornada.Fingerprint
         public byte CapturaDigital(long timeoutMs)
         {
             CodigoDeConfirmacao resultado = CodigoDeConfirmacao.ErroPadrao;
-            long t1 = DateTime.Now.Ticks / 10000;
+            long t1 = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
 
-            while (resultado != CodigoDeConfirmacao.Ok && (DateTime.Now.Ticks / 10000) - t1 < timeoutMs)
+            while (resultado != CodigoDeConfirmacao.Ok && (DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond) - t1 < timeoutMs)
             {
                 resultado = CapturaImagem();
             }
@@ -884,8 +884,8 @@ namespace TotemJornada.Fingerprint
             }
             // The timeout restarts for the second touch, so the whole call can take about twice
             // timeoutMs.
-            t1 = DateTime.Now.Ticks / 10000;
-            while (resultado != CodigoDeConfirmacao.Ok && (DateTime.Now.Ticks / 10000) - t1 < timeoutMs)
+            t1 = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
+            while (resultado != CodigoDeConfirmacao.Ok && (DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond) - t1 < timeoutMs)
             {
                 resultado = CapturaImagem();
             }
@@ -935,11 +935,11 @@ namespace TotemJornada.Fingerprint
         {
             pBitmap = new Byte[512];
             CodigoDeConfirmacao resultado = CodigoDeConfirmacao.ErroPadrao;
-            long t1 = DateTime.Now.Ticks / 10000;
+            long t1 = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
 
             if (comBuscaAutomatica == true)
             {
-                while (resultado != CodigoDeConfirmacao.Ok && (timeoutMs == 0 || ((DateTime.Now.Ticks / 10000) - t1) < timeoutMs) && !pToken.IsCancellationRequested)
+                while (resultado != CodigoDeConfirmacao.Ok && (timeoutMs == 0 || ((DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond) - t1) < timeoutMs) && !pToken.IsCancellationRequested)
                 {
                     if (pToken.IsCancellationRequested)
                         break;
@@ -961,7 +961,7 @@ namespace TotemJornada.Fingerprint
             }
             else
             {
-                while (resultado != CodigoDeConfirmacao.Ok && (timeoutMs == 0 || ((DateTime.Now.Ticks / 10000) - t1) < timeoutMs) && !pToken.IsCancellationRequested)
+                while (resultado != CodigoDeConfirmacao.Ok && (timeoutMs == 0 || ((DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond) - t1) < timeoutMs) && !pToken.IsCancellationRequested)
                 {
                     resultado = CapturaImagem();
                 }
