@@ -51,10 +51,10 @@ public partial class ConfiguracaoWindow
         UsuarioIntegracaoTextBox.Text = ConfiguracoesRepository[nameof(Configuracoes.UsuarioIntegracao)];
         SenhaIntegracaoTextBox.Text = ConfiguracoesRepository[nameof(Configuracoes.SenhaIntegracao)];
 
-        var aTarefaExecutada = new BackgroundWorker { WorkerReportsProgress = true };
-        aTarefaExecutada.DoWork += PortasWorker_DoWork;
-        aTarefaExecutada.RunWorkerCompleted += PortasWorker_RunWorkerCompleted;
-        aTarefaExecutada.RunWorkerAsync();
+        var aPortasWorker = new BackgroundWorker { WorkerReportsProgress = true };
+        aPortasWorker.DoWork += PortasWorker_DoWork;
+        aPortasWorker.RunWorkerCompleted += PortasWorker_RunWorkerCompleted;
+        aPortasWorker.RunWorkerAsync();
     }
 
     private void PortasWorker_DoWork(object pSender, DoWorkEventArgs pE)
